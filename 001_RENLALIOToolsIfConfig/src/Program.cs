@@ -58,6 +58,7 @@ namespace RENLALIO.Tools.IfConfig
                     {
                         config.DumpConfig(value);
                     }
+                    // The non-short-circuit | reads both options, so ip and mask are always set.
                     if (options.TryGetValue("/ip", out ip) | options.TryGetValue("/mask", out mask))
                     {
                         config.SetAddress(ip ?? string.Empty, mask ?? string.Empty);
