@@ -113,6 +113,11 @@ namespace Tests
             Assert.Equal(new[] { "255.255.255.0" }, Values(adapter, "IPSubnet"));
             Assert.Equal(new[] { "192.0.2.1" }, Values(adapter, "DefaultIPGateway"));
             Assert.Equal(new[] { "192.0.2.53", "192.0.2.54" }, Values(adapter, "DNSServerSearchOrder"));
+
+            // WMI gives no list at all for an adapter without DNS servers.
+            IfConfig("/eth", "1", "/dhcp", "Dns");
+            IfConfig("/eth", "1", "/dump", file);
+            Assert.Equal("ifconfig /eth 1 /ip 192.0.2.10 /mask 255.255.255.0 /gw 192.0.2.1 /dns ", File.ReadAllText(file));
         }
 
         [Fact]

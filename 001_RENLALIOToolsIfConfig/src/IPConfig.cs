@@ -257,7 +257,7 @@ namespace RENLALIO.Tools.IfConfig
                 Console.WriteLine("DNS Server                :    " + ShowWMIArray(mo["DNSServerSearchOrder"]));
                 Console.WriteLine("DNSHostName               :    " + mo["DNSHostName"]);
 
-                Console.WriteLine("SuffixSearchOrder         :    " + mo["DNSDomainSuffixSearchOrder"]);
+                Console.WriteLine("SuffixSearchOrder         :    " + ShowWMIArray(mo["DNSDomainSuffixSearchOrder"]));
                 Console.WriteLine("DomainDNSRegistration     :    " + mo["DomainDNSRegistrationEnabled"]);
                 Console.WriteLine("FullDomainRegistration    :    " + mo["FullDNSRegistrationEnabled"]);
                 Console.WriteLine();
@@ -272,10 +272,10 @@ namespace RENLALIO.Tools.IfConfig
         public void DumpConfig(string FileName)
         {
             StringBuilder sb = new StringBuilder();
-            string ip = String.Join(",", (string[])mo["IPAddress"]);
-            string subnet = String.Join(",", (string[])mo["IPSubnet"]);
-            string gw = String.Join(",", (string[])mo["DefaultIPGateway"]);
-            string dns = String.Join(",", (string[])mo["DNSServerSearchOrder"]);
+            string ip = String.Join(",", (string[])mo["IPAddress"] ?? new string[0]);
+            string subnet = String.Join(",", (string[])mo["IPSubnet"] ?? new string[0]);
+            string gw = String.Join(",", (string[])mo["DefaultIPGateway"] ?? new string[0]);
+            string dns = String.Join(",", (string[])mo["DNSServerSearchOrder"] ?? new string[0]);
             sb.AppendFormat("/eth {0} /ip {1} /mask {2} /gw {3} /dns {4}", mo["Index"], ip, subnet, gw, dns);
 
             // FileMode.Create overwrites any existing file, and FileShare.None locks the file
