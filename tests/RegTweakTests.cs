@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Security.AccessControl;
 using System.Xml.Linq;
 using Xunit;
@@ -10,17 +11,23 @@ namespace Tests
     {
         const string Sid = "S-1-5-21-1111111111-2222222222-3333333333-";
         const string PoliciesKey = @"software\microsoft\windows\currentversion\policies";
+        static readonly string AliceKey = @"HKEY_USERS\" + (Sid + "1001").ToLowerInvariant() + @"\" + PoliciesKey;
 
+        // Alice's key already holds an entry for SYSTEM.
         public RegTweakTests()
         {
             Directory.CreateDirectory(Path.Combine(Folder, "registry", "Users", (Sid + "1001").ToLowerInvariant(), PoliciesKey.Replace('\\', '/')));
+            XDocument repository = XDocument.Load(Repository);
+            repository.Root.Add(new XElement("RegistryAccessRule", new XAttribute("Key", AliceKey), new XAttribute("Identity", @"NT AUTHORITY\SYSTEM"),
+                                             new XAttribute("Rights", RegistryRights.FullControl), new XAttribute("Type", AccessControlType.Allow)));
+            repository.Save(Repository);
         }
 
         void AssertOneRuleForAlice(AccessControlType type)
         {
-            XElement rule = Assert.Single(Instances("RegistryAccessRule"));
-            Assert.Equal(@"HKEY_USERS\" + (Sid + "1001").ToLowerInvariant() + @"\" + PoliciesKey, (string)rule.Attribute("Key"));
-            Assert.Equal(@"HOST\alice", (string)rule.Attribute("Identity"));
+            Assert.Equal(new[] { @"NT AUTHORITY\SYSTEM", @"HOST\alice" }, Instances("RegistryAccessRule").Select(entry => (string)entry.Attribute("Identity")));
+            XElement rule = Instances("RegistryAccessRule")[1];
+            Assert.Equal(AliceKey, (string)rule.Attribute("Key"));
             Assert.Equal((RegistryRights.QueryValues | RegistryRights.SetValue | RegistryRights.CreateSubKey | RegistryRights.EnumerateSubKeys |
                           RegistryRights.Delete | RegistryRights.ReadPermissions | RegistryRights.ChangePermissions).ToString(), (string)rule.Attribute("Rights"));
             Assert.Equal((InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit).ToString(), (string)rule.Attribute("Inheritance"));

@@ -61,15 +61,14 @@ namespace Registry_tweak
                         NTAccount userName = userSID.Translate(typeof(NTAccount)) as NTAccount;
 
                         // Returns null when the user's hive is not loaded under HKEY_USERS, for
-                        // example when that user is not logged on; the call at SetAccessControl
+                        // example when that user is not logged on; the call at GetAccessControl
                         // then throws and the user is reported as NOK.
                         RegistryKey permissionsKey = Registry.Users.OpenSubKey(registryKey, true);
                         try
                         {
-                            // The ACL written to the key comes from this fresh object, so it holds
-                            // only the single rule added below and not the entries the key had
-                            // before.
-                            RegistrySecurity security = new RegistrySecurity();
+                            // The ACL written to the key is the one it had, so the entries of other
+                            // accounts stay; the rule set below replaces only this user's entries.
+                            RegistrySecurity security = permissionsKey.GetAccessControl();
                             RegistryAccessRule rule = null;
                             if (allow)
                             {
@@ -103,7 +102,7 @@ namespace Registry_tweak
                                                             PropagationFlags.None,
                                                             AccessControlType.Deny);
                             }
-                            security.AddAccessRule(rule);
+                            security.ResetAccessRule(rule);
                             permissionsKey.SetAccessControl(security);
                             Console.WriteLine("Permission set to user [" + username + "] with id [" + sid + "]");
                         }
