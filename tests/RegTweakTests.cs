@@ -25,8 +25,9 @@ namespace Tests
 
         void AssertOneRuleForAlice(AccessControlType type)
         {
-            Assert.Equal(new[] { @"NT AUTHORITY\SYSTEM", @"HOST\alice" }, Instances("RegistryAccessRule").Select(entry => (string)entry.Attribute("Identity")));
-            XElement rule = Instances("RegistryAccessRule")[1];
+            XElement[] rules = Instances("RegistryAccessRule");
+            Assert.Equal(new[] { @"NT AUTHORITY\SYSTEM", @"HOST\alice" }, rules.Select(entry => (string)entry.Attribute("Identity")));
+            XElement rule = rules[1];
             Assert.Equal(AliceKey, (string)rule.Attribute("Key"));
             Assert.Equal((RegistryRights.QueryValues | RegistryRights.SetValue | RegistryRights.CreateSubKey | RegistryRights.EnumerateSubKeys |
                           RegistryRights.Delete | RegistryRights.ReadPermissions | RegistryRights.ChangePermissions).ToString(), (string)rule.Attribute("Rights"));
