@@ -40,25 +40,24 @@ namespace Registry_tweak
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
                 // Each account is handled in its own try block, so one failing user does not stop
                 // the rest.
-                foreach (ManagementObject envVar in searcher.Get())
+                foreach (ManagementObject userAccount in searcher.Get())
                 {
                     String username = null;
                     String sid = null;
                     try
                     {
-                        username = envVar["Name"].ToString();
+                        username = userAccount["Name"].ToString();
                         // A bare account name is resolved by the system's lookup order, so a local
                         // and a domain account with the same name may resolve to a different SID
                         // than the WMI entry.
-                        NTAccount f = new NTAccount(username);
-                        SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
-                        sid = s.ToString();
+                        NTAccount account = new NTAccount(username);
+                        SecurityIdentifier userSID = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
+                        sid = userSID.ToString();
                         registryKey = sid + "\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies";
 
                         // Translating the SID back gives the qualified DOMAIN\name form used as
                         // the rule's identity, rather than the bare name from WMI.
-                        SecurityIdentifier userSID = new SecurityIdentifier(sid);
-                        NTAccount userName = userSID.Translate(typeof(NTAccount)) as NTAccount;
+                        NTAccount qualifiedAccount = userSID.Translate(typeof(NTAccount)) as NTAccount;
 
                         // Returns null when the user's hive is not loaded under HKEY_USERS, for
                         // example when that user is not logged on; the call at GetAccessControl
@@ -73,7 +72,7 @@ namespace Registry_tweak
                             if (allow)
                             {
                                 rule = new RegistryAccessRule(
-                                                        userName.ToString(),
+                                                        qualifiedAccount.ToString(),
                                                             RegistryRights.QueryValues |
                                                             RegistryRights.SetValue |
                                                             RegistryRights.CreateSubKey |
@@ -90,7 +89,7 @@ namespace Registry_tweak
                                 // Same rights as the allow rule but of Deny type; a matching deny
                                 // entry outweighs any allow entry for that user.
                                 rule = new RegistryAccessRule(
-                                                        userName.ToString(),
+                                                        qualifiedAccount.ToString(),
                                                             RegistryRights.QueryValues |
                                                             RegistryRights.SetValue |
                                                             RegistryRights.CreateSubKey |
