@@ -137,9 +137,9 @@ namespace RENLALIO.Tools.IfConfig
             {
                 Console.WriteLine("Interface Number : " + adapter["Index"]);
                 Console.WriteLine("{0}\n SVC: '{1}' MAC: [{2}]\n",
-                                       (string)adapter["Caption"],
-                                       (string)adapter["ServiceName"],
-                                       (string)adapter["MACAddress"]);
+                                       adapter["Caption"],
+                                       adapter["ServiceName"],
+                                       adapter["MACAddress"]);
             }
         }
 
@@ -150,8 +150,7 @@ namespace RENLALIO.Tools.IfConfig
             var searcher = new ManagementObjectSearcher("Select Index, Caption, ServiceName, MACAddress " +
                                                         "from Win32_NetworkAdapterConfiguration " +
                                                         "where IPEnabled=true");
-            var adapters = searcher.Get();
-            return adapters;
+            return searcher.Get();
         }
 
 
@@ -294,9 +293,9 @@ namespace RENLALIO.Tools.IfConfig
             if (array != null)
             {
                 StringBuilder sb = new StringBuilder();
-                string[] iparray = (string[])array;
+                string[] values = (string[])array;
 
-                foreach (string s in iparray)
+                foreach (string s in values)
                 {
                     sb.Append(s + " ");
                 }
